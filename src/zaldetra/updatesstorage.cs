@@ -122,6 +122,8 @@ public class UpdatesStorage
             var r = LoadRecords();
             TransferDatabases(log);
             TransferFolders(log);
+            string[] lines = UpdateScenario.Read();
+            if (lines != null) UpdateScenario.Execute(lines, log);
             FTPClose();
             foreach (string l in log)
             {
@@ -334,7 +336,7 @@ public class UpdatesStorage
         var data = getfile(filename, ref err);
         if (data == null) return;
         var text = Encoding.UTF8.GetString(data);
-        File.WriteAllText(folder + "\\" + filename , text);
+        File.WriteAllText(folder + "/" + filename , text);
         FTPClose();
     }
     public static bool GetDb(string dbname, ref string err)
@@ -471,8 +473,8 @@ public class UpdatesStorage
                 DateTime time = record.created;
                 string filename = dbname + "_" + DTime.ToMMddyy(time, "") + "_" + ((int)(time.Hour/12)) + ".db";
 
-                DirectoryInfo dir = Directory.CreateDirectory(backupPath + "\\" + dbname);
-                string path = dir.FullName + "\\" + filename;
+                DirectoryInfo dir = Directory.CreateDirectory(backupPath + "/" + dbname);
+                string path = dir.FullName + "/" + filename;
                 if (File.Exists(path)) return true;
 
                 FTPOpen();
@@ -488,7 +490,7 @@ public class UpdatesStorage
                     }
                 }
 
-                File.WriteAllBytes(dir.FullName + "\\" + filename, data);
+                File.WriteAllBytes(dir.FullName + "/" + filename, data);
 
                 err = "database: " + dbname+ "; to  " + to+ "; backed up successfully; path: " + path + "; size:" + data.Length;
                 return true;
@@ -648,7 +650,7 @@ public class UpdatesStorage
                     {
                         continue;
                     }
-                    fffn = dest+"\\"+fffn;
+                    fffn = dest+"/"+fffn;
                     FileInfo file = new FileInfo(fffn);
                     Directory.CreateDirectory(file.Directory.FullName);
 
@@ -673,7 +675,7 @@ public class UpdatesStorage
 		return false;
     }
 
-    public static bool TransferQueries(OfficeInfo.IDs oFrom, OfficeInfo oTo, string name, List<QueryParam> list, int hours, ref string err)
+    public static bool TransferQueries(OfficeInfo.IDs oFrom, OfficeInfo.IDs oTo, string name, List<QueryParam> list, int hours, ref string err)
     {
         string from = oFrom.ToString();
         string to = oTo.ToString();

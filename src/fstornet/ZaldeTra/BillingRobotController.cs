@@ -17,7 +17,7 @@ public static class BillingRobotController
             DirectoryInfo curr = new DirectoryInfo(App.ExecutableDir);
             if (curr.Exists)
             {
-                return curr.Parent.FullName + @"\billing\update";
+                return curr.Parent.FullName + @"/billing/update";
             }
 
             return null;
@@ -31,7 +31,7 @@ public static class BillingRobotController
             DirectoryInfo curr = new DirectoryInfo(App.ExecutableDir);
             if (curr.Exists)
             {
-                return curr.Parent.FullName + @"\billing\" + name_ + ".exe";
+                return curr.Parent.FullName + @"/billing/" + name_ + ".exe";
             }
 
             return "";

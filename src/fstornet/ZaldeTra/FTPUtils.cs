@@ -50,7 +50,7 @@ public class FTPUtils
         foreach (FileInfo fi in files)
         {
             DateTime folderTime = fi.Directory.CreationTime;
-            String fileName = fi.FullName.Substring(dis.FullName.Length).Trim('\\').ToLower();
+            String fileName = fi.FullName.Substring(dis.FullName.Length).Trim('/').ToLower();
             bool inPath = false;
 
             if (paths != null && paths.Contains(fileName))

@@ -14,11 +14,11 @@ public static class UpdateScenario
     {
         get
         {
-            return App.ExecutableDir + @"\scenario.enc";
+            return App.ExecutableDir + @"scenario.enc";
         }
     }
 
-    static private String[] Read()
+    static public String[] Read()
     {
         byte[] b = File.Exists(Path)?File.ReadAllBytes(Path):null;
 

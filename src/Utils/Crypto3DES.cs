@@ -1,0 +1,25 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Utils
+{
+    public class Crypto3DES
+    {
+        private byte[] key_;
+
+        public Crypto3DES(String key)
+        {
+            key_ = MD5.HashData(Encoding.UTF8.GetBytes(key));
+        }
+
+        public String Encrypt3DES(String text)
+        {
+            using (TripleDES des = TripleDES.Create())
+            {
+                des.Key = key_;
+                return Convert.ToBase64String(des.EncryptEcb(Encoding.UTF8.GetBytes(text), PaddingMode.PKCS7));
+            }
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace Utils
+{
+    public static class Logger
+    {
+        public static int Level = 0;
+
+        public static void Log(String msg)
+        {
+            Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg);
+        }
+
+        public static void Trace(String msg)
+        {
+            if (Level > 0)
+                Log(msg);
+        }
+    }
+}
