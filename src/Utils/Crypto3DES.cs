@@ -10,7 +10,11 @@ namespace Utils
 
         public Crypto3DES(String key)
         {
-            key_ = MD5.HashData(Encoding.UTF8.GetBytes(key));
+            byte[] hash = MD5.HashData(Encoding.UTF8.GetBytes(key));
+
+            key_ = new byte[24];
+            hash.CopyTo(key_, 0);
+            Array.Copy(hash, 0, key_, 16, 8);
         }
 
         public String Encrypt3DES(String text)
