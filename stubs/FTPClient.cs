@@ -1,7 +1,6 @@
 // Stand-in for edtFTPnet's com.enterprisedt.net.ftp, a third party's FTP client that NuGet does not
 // serve: only the members that FTPUtils calls, handing the work on to FluentFTP.
 using System;
-using System.Collections.Generic;
 
 using FluentFTP;
 
@@ -69,12 +68,7 @@ namespace com.enterprisedt.net.ftp
 
         public String[] Dir(String dirname)
         {
-            List<String> names = new List<String>();
-
-            foreach (String s in ftp_.GetNameListing(dirname ?? ""))
-                names.Add(System.IO.Path.GetFileName(s));
-
-            return names.ToArray();
+            return ftp_.GetNameListing(dirname ?? "");
         }
 
         public void Rename(String from, String to)

@@ -61,7 +61,7 @@ public class ProgramTests
         BillingRobotController.StopAll();
         String robots = Path.GetDirectoryName(BillingRobotController.Path) + "/GHPBrowser.log";
         int started = File.Exists(robots) ? File.ReadAllLines(robots).Length : 0;
-        int[] first = { Queue("PSS", "setperiod", "1000"), Queue("PSS", "trace-on"), Queue("PSS", "startghprobot", "2"), Queue("PSS", "nosuchcode") };
+        int[] first = { Queue("PSS", "setperiod", "1000"), Queue("PSS", "trace-off"), Queue("PSS", "startghprobot", "2"), Queue("PSS", "nosuchcode") };
 
         Process p = Start(Path.GetTempPath(), "PSS", "false");
         var output = p.StandardOutput.ReadToEndAsync();
@@ -74,12 +74,15 @@ public class ProgramTests
         JToken ping = Control("act", "read", "name", "PSS")["PINGS"].Last;
         Assert.Equal(new String[] { "0", "60000", "DEVELOP" }, new String[] { (String)ping["status"], (String)ping["period"], (String)ping["hostname"] });
 
-        int[] second = { Queue("PSS", "stopghprobot"), Queue("PSS", "abort") };
+        int[] second = { Queue("PSS", "trace-on"), Queue("PSS", "stopghprobot"), Queue("PSS", "abort") };
 
         Assert.True(p.WaitForExit(100 * 1000));
-        Assert.Equal(new int?[] { 1, 1 }, Answers("PSS", second).Select(m => (int?)m["status"]));
+        Assert.Equal(new int?[] { 1, 1, 1 }, Answers("PSS", second).Select(m => (int?)m["status"]));
         Assert.Empty(BillingRobotController.Processes);
-        Assert.Contains("Period: 1000, Ping: OK", output.Result);
+        Assert.Equal("1000", (String)Control("act", "read", "name", "PSS")["PINGS"].Last["period"]);
+        Assert.Contains("Period: 60000, Ping: OK", output.Result);
+        Assert.DoesNotContain("Message: startghprobot", output.Result);
+        Assert.Contains("Message: stopghprobot", output.Result);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ namespace Utils
 {
     public static class Logger
     {
-        public static int Level = 0;
+        public static int Level = 100;
 
         public static void Log(String msg)
         {
