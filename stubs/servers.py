@@ -82,6 +82,8 @@ def update(act, f):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def do_POST(self):
         body = self.rfile.read(int(self.headers.get("Content-Length", 0))).decode()
         f = {k: v[0] for k, v in parse_qs(urlparse(self.path).query + "&" + body, keep_blank_values=True).items()}
