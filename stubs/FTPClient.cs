@@ -46,6 +46,11 @@ namespace com.enterprisedt.net.ftp
             return bytes;
         }
 
+        public bool Exists(String file)
+        {
+            return ftp_.FileExists(file);
+        }
+
         public void Put(byte[] bytes, String file)
         {
             Put(bytes, file, false);

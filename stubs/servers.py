@@ -1,5 +1,6 @@
 #!/usr/bin/env python3
-# Stand-ins for the two servers behind http://.../data/update/, one process on 127.0.0.1:80:
+# Stand-ins for the two servers behind https://.../data/update/, one process on 127.0.0.1:443 with the
+# certificate and key named by its arguments:
 # - the control server (srv.php, module=kdcserver), a plain stand-in: act=ping hands out the messages
 #   queued for that name, act=answer records an answer; its operator side, act=queue (name, code,
 #   data) queues a message and act=read (name) gives back that name's pings and messages with answers;
@@ -7,6 +8,8 @@
 #   records in memory: loadall, addnew, activate, markread, clear.
 import itertools
 import json
+import ssl
+import sys
 import threading
 import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -100,4 +103,8 @@ class Handler(BaseHTTPRequestHandler):
     do_GET = do_POST
 
 
-ThreadingHTTPServer(("127.0.0.1", 80), Handler).serve_forever()
+server = ThreadingHTTPServer(("127.0.0.1", 443), Handler)
+tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+tls.load_cert_chain(sys.argv[1], sys.argv[2])
+server.socket = tls.wrap_socket(server.socket, server_side=True)
+server.serve_forever()

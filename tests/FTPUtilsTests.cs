@@ -26,6 +26,8 @@ public class FTPUtilsTests
         Assert.False(FTPUtils.Lock(Guid.NewGuid().ToByteArray(), 1, name));
         Assert.False(FTPUtils.WaitLock(name, 0));
         Assert.True(FTPUtils.Lock(Guid.NewGuid().ToByteArray(), 0, name));
+        File.SetLastWriteTime("/var/lib/zaldetra/ftp/" + name + ".lock", DateTime.Now.AddMinutes(5));
+        Assert.False(FTPUtils.TryLock(name, 1));
         Assert.True(FTPUtils.UnLock(name));
         Assert.True(FTPUtils.WaitLock(name, 1));
         Assert.True(FTPUtils.UnLock(name));

@@ -18,7 +18,7 @@ public class ProgramTests
     static JObject Control(params String[] namesAndValues)
     {
         String answer = "";
-        Assert.True(Http.postForm("http://www.datacenter.example/data/update/srv.php", ref answer, new String[] { "module", "kdcserver" }.Concat(namesAndValues).ToArray()));
+        Assert.True(Http.postForm("https://www.datacenter.example/data/update/srv.php", ref answer, new String[] { "module", "kdcserver" }.Concat(namesAndValues).ToArray()));
 
         return JObject.Parse(answer);
     }
@@ -122,5 +122,21 @@ public class ProgramTests
             File.Delete(scenario);
             Directory.Delete(update, true);
         }
+    }
+
+    [Fact]
+    public void UpdateCycleOutlivesAnUpdateFolderThatIsGone()
+    {
+        String update = Directory.CreateDirectory(App.ExecutableDir + "gone").FullName;
+        Queue("GSTATION", "setperiod", "1000");
+
+        Process p = Start(Directory.CreateTempSubdirectory().FullName, "GSTATION", "true", "gone");
+        Thread.Sleep(5000);
+        Directory.Delete(update);
+
+        Assert.False(p.WaitForExit(70 * 1000));
+        Queue("GSTATION", "abort");
+        Assert.True(p.WaitForExit(30 * 1000));
+        Assert.Equal(0, p.ExitCode);
     }
 }

@@ -103,7 +103,7 @@ public class UpdatesStorage
     }
 
 
-    const string url_ = @"http://updates.example/data/update/msg.php";
+    const string url_ = @"https://updates.example/data/update/msg.php";
 
     const string path_ = @"/update/files/";
 

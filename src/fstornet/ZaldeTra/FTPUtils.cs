@@ -87,6 +87,8 @@ public class FTPUtils
         }
         catch(Exception)
         {
+            if (ftp.Exists(filename))
+                throw;
         }
 
         return null;
@@ -162,7 +164,7 @@ public class FTPUtils
             System.Threading.Thread.Sleep(10 * 1000);
         }
 
-        return loopend;
+        return false;
     }
 
     public static bool Lock(byte[] uid, double lockExpiresMinutes, String lockname)

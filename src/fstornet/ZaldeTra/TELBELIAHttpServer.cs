@@ -174,7 +174,7 @@ public static class TELBELIAHttpServer
     private static Mutex mut = new Mutex();
 
 
-    private const String url_ = "http://www.datacenter.example/data/update/srv.php";
+    private const String url_ = "https://www.datacenter.example/data/update/srv.php";
 
     private static DateTime lastUpdate_ = DateTime.Now;
 
@@ -244,8 +244,15 @@ public static class TELBELIAHttpServer
 
         if (s == null)
             return null;
-        else
+
+        try
+        {
             return Newtonsoft.Json.JsonConvert.DeserializeObject<Answer>(s);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 
     public static String Post(String act, params String[] pp)
@@ -317,26 +324,33 @@ public static class TELBELIAHttpServer
         {
             if (DateTime.Now > lastUpdate_.AddMinutes(1))
             {
-                UpdatesStorage.Start(name_, UpdateDirectory);
-
-                if (UpdateDirectory != null && UpdateDirectory.Exists )
+                try
                 {
-                    FileInfo[] ff = UpdateDirectory.GetFiles();
-                    DTime lastUpdated = null;
+                    UpdatesStorage.Start(name_, UpdateDirectory);
 
-                    foreach (FileInfo fi in ff)
-                        if (lastUpdated == null || fi.LastWriteTime > lastUpdated.Value)
-                            lastUpdated = new DTime(fi.LastWriteTime);
-
-                    if (lastUpdated != null && lastUpdated.Value < DateTime.Now.AddMinutes(-1))
+                    if (UpdateDirectory != null && UpdateDirectory.Exists )
                     {
-                        Aborted = true;
+                        FileInfo[] ff = UpdateDirectory.GetFiles();
+                        DTime lastUpdated = null;
 
-                        Logger.Log("Restarting for update...");
+                        foreach (FileInfo fi in ff)
+                            if (lastUpdated == null || fi.LastWriteTime > lastUpdated.Value)
+                                lastUpdated = new DTime(fi.LastWriteTime);
 
-                        if (GUI != null)
-                            GUI.Message("TELBELIA Update Module", "Restarting for Update...", 1000);
+                        if (lastUpdated != null && lastUpdated.Value < DateTime.Now.AddMinutes(-1))
+                        {
+                            Aborted = true;
+
+                            Logger.Log("Restarting for update...");
+
+                            if (GUI != null)
+                                GUI.Message("TELBELIA Update Module", "Restarting for Update...", 1000);
+                        }
                     }
+                }
+                catch (Exception e)
+                {
+                    Logger.Log(e.Message);
                 }
 
                 lastUpdate_ = DateTime.Now;
