@@ -29,7 +29,7 @@ public class FTPUtilsTests
         File.SetLastWriteTime("/var/lib/zaldetra/ftp/" + name + ".lock", DateTime.Now.AddMinutes(5));
         Assert.False(FTPUtils.TryLock(name, 1));
         Assert.True(FTPUtils.UnLock(name));
-        Assert.True(FTPUtils.WaitLock(name, 1));
+        Assert.True(FTPUtils.WaitLock(name, 0));
         Assert.True(FTPUtils.UnLock(name));
         Assert.True(FTPUtils.TryLock(name, 1));
         Assert.True(FTPUtils.UnLock(name));

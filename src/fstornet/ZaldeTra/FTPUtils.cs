@@ -134,13 +134,14 @@ public class FTPUtils
     {
         byte[] uid = Guid.NewGuid().ToByteArray();
         DateTime end = DateTime.Now.AddMinutes(timeoutMinutes);
+        bool locked;
 
-        while (!Lock(uid, 30d, lockname) && DateTime.Now < end )
+        while (!(locked = Lock(uid, 30d, lockname)) && DateTime.Now < end )
         {
             System.Threading.Thread.Sleep(10 * 1000);
         }
 
-        return DateTime.Now < end;
+        return locked;
     }
 
     public static bool TryLock(String lockname, int timeoutMinutes)
