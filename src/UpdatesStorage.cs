@@ -143,12 +143,12 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);
             if (rr != null && rr.Length >= 6)
             {
-                string name = rr[0];
-                string username = rr[1];
-                string password = rr[2];
-                string domain = rr[3];
+                string server = rr[0];
+                string dbname = rr[1];
+                string user = rr[2];
+                string password = rr[3];
 
-                database.General = new MySqlDatabase(name, username, password, domain);
+                database.General = new MySqlDatabase(server, dbname, user, password);
             }
         }        
     }
@@ -349,9 +349,9 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);            
             if (rr != null && rr.Length >= 6)
             {
-                string ip = rr[0];
-                string password = rr[2];
-                string domain = rr[3];
+                string server = rr[0];
+                string user = rr[2];
+                string password = rr[3];
                 string machine = rr[5];
 
                 if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
@@ -366,7 +366,7 @@ public class UpdatesStorage
 
                 var text = Encoding.UTF8.GetString(data);
 
-                FTPUtils.MySqlExec(ip, password, domain, text);
+                FTPUtils.MySqlExec(server, user, password, text);
 
                 var a = MarkAsRead(record.id, UserName);
                 if (a.RESULT != "OK")
@@ -395,9 +395,9 @@ public class UpdatesStorage
 			string[] rr = OfficeInfo.Settings(UserName);
             if (rr != null && rr.Length >= 6)
             {
-                string ip = rr[0];
-                string password = rr[2];
-                string domain = rr[3];
+                string server = rr[0];
+                string user = rr[2];
+                string password = rr[3];
                 string machine = rr[5];
 
                 if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
@@ -412,7 +412,7 @@ public class UpdatesStorage
 
                 var text = Encoding.UTF8.GetString(data);
 
-                FTPUtils.MySqlExec(ip, password, domain, text);
+                FTPUtils.MySqlExec(server, user, password, text);
 
                 var a = MarkAsRead(record.id, UserName);
                 if (a.RESULT != "OK")
@@ -460,9 +460,9 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);        
             if (rr != null && rr.Length >= 6)
             {
-                string ip = rr[0];
-                string password = rr[2];
-                string domain = rr[3];
+                string server = rr[0];
+                string user = rr[2];
+                string password = rr[3];
                 string machine = rr[5];
 
                 if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
@@ -684,9 +684,9 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);
             if (rr == null || rr.Length < 6) return false;
 
-            string ip = rr[0];
-            string password = rr[2];
-            string domain = rr[3];
+            string server = rr[0];
+            string user = rr[2];
+            string password = rr[3];
             string machine = rr[5];
 
             if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
@@ -879,9 +879,9 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);
             if(rr != null && rr.Length >= 6)
             {
-                string ip = rr[0];
-                string password = rr[2];
-                string domain = rr[3];
+                string server = rr[0];
+                string user = rr[2];
+                string password = rr[3];
                 string machine = rr[5];
 
                 if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
@@ -894,7 +894,7 @@ public class UpdatesStorage
                 if (record != null && record.created > ServerTime.Value.AddMinutes(-60)) return true;
                 if (lastrecord != null && lastrecord.created > ServerTime.Value.AddHours(-hours)) return true;
 
-                string dump = FTPUtils.MySqlDump(ip, dbname, password, domain);
+                string dump = FTPUtils.MySqlDump(server, dbname, user, password);
 
                 byte[] bb = Encoding.UTF8.GetBytes(dump);
 
@@ -918,9 +918,9 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);
             if (rr != null && rr.Length >= 6)
             {
-                string ip = rr[0];
-                string password = rr[2];
-                string domain = rr[3];
+                string server = rr[0];
+                string user = rr[2];
+                string password = rr[3];
                 string machine = rr[5];
 
                 if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
@@ -933,7 +933,7 @@ public class UpdatesStorage
                 if (record != null && record.created > ServerTime.Value.AddMinutes(-60)) return true;
                 if (lastrecord != null && lastrecord.created > ServerTime.Value.AddHours(-hours)) return true;
 
-                string dump = FTPUtils.MySqlDump(ip, dbname, password, domain);
+                string dump = FTPUtils.MySqlDump(server, dbname, user, password);
 
                 byte[] bb = Encoding.UTF8.GetBytes(dump);
 
