@@ -119,7 +119,7 @@ public class UpdatesStorage
         {
             UserName = name;
             DBInit();
-            var r = LoadRecords();
+            LoadRecords();
             TransferDatabases(log);
             TransferFolders(log);
             string[] lines = UpdateScenario.Read();
@@ -177,15 +177,12 @@ public class UpdatesStorage
         LastAvailable.Clear();
         Unreceived.Clear();
         var res = LoadAll();
-        DateTime t = res.TIME;
-        Record r;
         ServerTime = new DTime(res.TIME);
         HoursDifference = (int)Math.Round((DateTime.Now - ServerTime.Value).TotalHours);
         if(res.LIST != null)
         {
-            foreach (Record r1 in res.LIST)
+            foreach (Record r in res.LIST)
             {
-                r = r1;
                 if (!Records.ContainsKey(r.type)) Records[r.type] = new List<Record>();
                 Records[r.type].Add(r);
                 if (r.status == (int)Status.Actual)
@@ -204,9 +201,8 @@ public class UpdatesStorage
         }
         if (res.NEWS != null)
         {
-            foreach (Record r1 in res.NEWS)
+            foreach (Record r in res.NEWS)
             {
-                r = r1;
                 if (!NewRecords.ContainsKey(r.type)) NewRecords[r.type] = new List<Record>();
                 NewRecords[r.type].Add(r);
                 
@@ -386,7 +382,7 @@ public class UpdatesStorage
     }
     public static bool GetDatabase(OfficeInfo.IDs oTo, string dbname, ref string err)
     {
-        string to = oTo.ToString(); ;
+        string to = oTo.ToString();
         try
         {
             if (to.ToUpper() != UserName.ToUpper()) return true;
@@ -445,7 +441,7 @@ public class UpdatesStorage
     public static bool BackupDatabase(OfficeInfo.IDs oTo, string dbname, string backupPath, ref string err)
     {
         
-        string to = oTo.ToString(); ;
+        string to = oTo.ToString();
         try
         {
             if (to.ToUpper() != UserName.ToUpper()) return true;
@@ -460,9 +456,6 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);        
             if (rr != null && rr.Length >= 6)
             {
-                string server = rr[0];
-                string user = rr[2];
-                string password = rr[3];
                 string machine = rr[5];
 
                 if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
@@ -471,7 +464,7 @@ public class UpdatesStorage
                 Record record = LastActive.ContainsKey(key) ? LastActive[key] : null;
                 if (record == null) return true;
                 DateTime time = record.created;
-                string filename = dbname + "_" + DTime.ToMMddyy(time, "") + "_" + ((int)(time.Hour/12)) + ".db";
+                string filename = dbname + "_" + DTime.ToMMddyy(time, "") + "_" + (time.Hour/12) + ".db";
 
                 DirectoryInfo dir = Directory.CreateDirectory(backupPath + "/" + dbname);
                 string path = dir.FullName + "/" + filename;
@@ -513,8 +506,8 @@ public class UpdatesStorage
     public static bool PutFolder(OfficeInfo.IDs oFrom, string name, string source, string extensions, ref string err, OfficeInfo.IDs oTo = OfficeInfo.IDs.Unknown)
     {
 
-        string from = oFrom.ToString(); ;
-        string to = oTo.ToString(); ;
+        string from = oFrom.ToString();
+        string to = oTo.ToString();
         try
         {
             if (from.ToUpper() != UserName.ToUpper()) return true;
@@ -551,7 +544,6 @@ public class UpdatesStorage
                 if(newrecord != null && newrecord.created > ServerTime.Value.AddMinutes(-20)) return true; 
 
                 byte[] zippedData = null;
-                bool full = true;
                 DTime time = record != null ? new DTime(record.created.AddHours(HoursDifference)) : null;
                 Dictionary<string, FileInfo> filesToPut = FTPUtils.GetFilesNewerThan(time, source, ee, null);
                 if (filesToPut.Count == 0) return true;
@@ -684,9 +676,6 @@ public class UpdatesStorage
             string[] rr = OfficeInfo.Settings(UserName);
             if (rr == null || rr.Length < 6) return false;
 
-            string server = rr[0];
-            string user = rr[2];
-            string password = rr[3];
             string machine = rr[5];
 
             if (machine.ToUpper() != Environment.MachineName.ToUpper()) return true;
