@@ -61,8 +61,8 @@ public static class BillingRobotController
 
     public static void Start(String data)
     {
-        Logger.Trace("Start: " + (data == null ? "" : data));
-        Logger.Trace("Start: " + (Path == "" ? "" : Path));
+        Logger.Trace("Start: " + data);
+        Logger.Trace("Start: " + Path);
 
         if (File.Exists(Path))
         { 
@@ -73,7 +73,7 @@ public static class BillingRobotController
             {
                 length = Convert.ToInt32(data);
             }
-            catch ( Exception exc)
+            catch (Exception)
             {}
 
             try
@@ -89,7 +89,7 @@ public static class BillingRobotController
                     info.ErrorDialog = true;
                     info.UseShellExecute = false;
 
-                    Process p = Process.Start(info);
+                    Process.Start(info);
                 }
             }
             catch (Exception e)

@@ -372,10 +372,9 @@ public static class TELBELIAHttpServer
                     IdleStart = DateTime.Now;
                 }
 
-                Answer ans = null;
-                bool result = TELBELIAHttpServer.Ping(out ans);
-                
-                if (result)
+                Answer ans;
+
+                if (Ping(out ans))
                 {
                     if (ans != null && mode_ == Modes.Idle && ans.LIST != null && ans.LIST.Count > 0)
                     {
