@@ -548,10 +548,10 @@ public class UpdatesStorage
                 Dictionary<string, FileInfo> filesToPut = FTPUtils.GetFilesNewerThan(time, source, ee, null);
                 if (filesToPut.Count == 0) return true;
                 List<object> lo = new List<object>();
-                foreach (string fff in filesToPut.Keys)
+                foreach (string fileName in filesToPut.Keys)
                 {
-                    lo.Add(fff);
-                    lo.Add(File.ReadAllBytes(filesToPut[fff].FullName));
+                    lo.Add(fileName);
+                    lo.Add(File.ReadAllBytes(filesToPut[fileName].FullName));
                 }
                 zippedData = Pack.PackTypeObjectList(lo.ToArray());
                 return put_update(zippedData, key, "folder: " + name + "; from " + from, ref err);
@@ -627,26 +627,26 @@ public class UpdatesStorage
                 Logger.Trace("Downloaded: "+(zippedData == null ? "NONE\n"+ err : zippedData.Length + " bytes"));
                 if (zippedData == null) return false;
 
-                object[] fff = Pack.UnpackTypeObjectList(zippedData);
-                if(fff == null || fff.Length % 2 != 0)
+                object[] files = Pack.UnpackTypeObjectList(zippedData);
+                if(files == null || files.Length % 2 != 0)
                 {
                     err = "unpacked data is invalid";
                     return false;
                 }
-                for(int i = 0; i < fff.Length; i += 2)
+                for(int i = 0; i < files.Length; i += 2)
                 {
-                    string fffn = fff[i] as string;
-                    byte[] data = fff[i + 1] as byte[];
+                    string fileName = files[i] as string;
+                    byte[] data = files[i + 1] as byte[];
 
-                    if (fffn.Contains(".."))
+                    if (fileName.Contains(".."))
                     {
                         continue;
                     }
-                    fffn = dest+"/"+fffn;
-                    FileInfo file = new FileInfo(fffn);
+                    fileName = dest+"/"+fileName;
+                    FileInfo file = new FileInfo(fileName);
                     Directory.CreateDirectory(file.Directory.FullName);
 
-                    File.WriteAllBytes(fffn, data);
+                    File.WriteAllBytes(fileName, data);
                 }
 
                 var a = MarkAsRead(record.id, UserName);
